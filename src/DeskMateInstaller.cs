@@ -124,7 +124,9 @@ static class DeskMateInstaller
                 // because closing the window has already disposed it.
                 cancelHandler = (s, e) => wc.CancelAsync();
                 form.FormClosing += cancelHandler;
-                await wc.DownloadFileTaskAsync(installerUri, installerPath);
+                // Once the download has ended, closing the window has nothing left to cancel.
+                try { await wc.DownloadFileTaskAsync(installerUri, installerPath); }
+                finally { wc.DownloadProgressChanged -= handler; form.FormClosing -= cancelHandler; }
             }
 
             // 3) verify before running — never execute something we can't confirm is genuine
