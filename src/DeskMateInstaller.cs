@@ -34,7 +34,7 @@ static class DeskMateInstaller
         dryRun = Array.IndexOf(args, "--dry-run") >= 0;
 
         // Turn on TLS 1.2 and TLS 1.3; fall back to TLS 1.2 alone where 1.3 isn't available.
-        try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)(0xC00 | 0x3000); }
+        try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
         catch { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
 
         Application.EnableVisualStyles();
