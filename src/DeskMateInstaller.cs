@@ -126,7 +126,7 @@ static class DeskMateInstaller
                 form.FormClosing += cancelHandler;
                 // Once the download has ended, closing the window has nothing left to cancel.
                 try { await wc.DownloadFileTaskAsync(installerUri, installerPath); }
-                finally { wc.DownloadProgressChanged -= handler; form.FormClosing -= cancelHandler; }
+                finally { form.FormClosing -= cancelHandler; }
             }
 
             // 3) verify before running — never execute something we can't confirm is genuine
